@@ -1,0 +1,314 @@
+namespace Infralution.Licensing
+{
+    [System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [System.Diagnostics.DebuggerNonUserCode]
+    internal class LicenseResources
+    {
+        private static System.Resources.ResourceManager resourceMan;
+
+        private static System.Globalization.CultureInfo resourceCulture;
+
+        internal LicenseResources()
+        {
+        }
+
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static System.Resources.ResourceManager ResourceManager
+        {
+            get
+            {
+                if (resourceMan == null)
+                {
+                    System.Resources.ResourceManager temp = new System.Resources.ResourceManager("Infralution.Licensing.LicenseResources", typeof(LicenseResources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static System.Globalization.CultureInfo Culture
+        {
+            get
+            {
+                return resourceCulture;
+            }
+            set
+            {
+                resourceCulture = value;
+            }
+        }
+
+        internal static string AuthenticatingTxt
+        {
+            get
+            {
+                return ResourceManager.GetString("AuthenticatingTxt", resourceCulture);
+            }
+        }
+
+        internal static string AuthenticationErrorMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("AuthenticationErrorMsg", resourceCulture);
+            }
+        }
+
+        internal static string AuthenticationErrorTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("AuthenticationErrorTitle", resourceCulture);
+            }
+        }
+
+        internal static string AuthenticationsExceededMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("AuthenticationsExceededMsg", resourceCulture);
+            }
+        }
+
+        internal static string ConfirmUninstallMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("ConfirmUninstallMsg", resourceCulture);
+            }
+        }
+
+        internal static string ConfirmUninstallTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("ConfirmUninstallTitle", resourceCulture);
+            }
+        }
+
+        internal static string ConnectionErrorMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("ConnectionErrorMsg", resourceCulture);
+            }
+        }
+
+        internal static string EvaluationExpiredMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("EvaluationExpiredMsg", resourceCulture);
+            }
+        }
+
+        internal static string EvaluationInvalidMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("EvaluationInvalidMsg", resourceCulture);
+            }
+        }
+
+        internal static string InvalidAuthenticationKeyMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidAuthenticationKeyMsg", resourceCulture);
+            }
+        }
+
+        internal static string InvalidAuthenticationKeyTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidAuthenticationKeyTitle", resourceCulture);
+            }
+        }
+
+        internal static string InvalidComputerMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidComputerMsg", resourceCulture);
+            }
+        }
+
+        internal static string InvalidILSFile
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidILSFile", resourceCulture);
+            }
+        }
+
+        internal static string InvalidKeyMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidKeyMsg", resourceCulture);
+            }
+        }
+
+        internal static string InvalidKeyTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidKeyTitle", resourceCulture);
+            }
+        }
+
+        internal static string InvalidLicenseTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidLicenseTitle", resourceCulture);
+            }
+        }
+
+        internal static string InvalidProductMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidProductMsg", resourceCulture);
+            }
+        }
+
+        internal static string InvalidSignatureMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("InvalidSignatureMsg", resourceCulture);
+            }
+        }
+
+        internal static string LicenseFile
+        {
+            get
+            {
+                return ResourceManager.GetString("LicenseFile", resourceCulture);
+            }
+        }
+
+        internal static string LicenseFileFilter
+        {
+            get
+            {
+                return ResourceManager.GetString("LicenseFileFilter", resourceCulture);
+            }
+        }
+
+        internal static string LicenseInstalledTxt
+        {
+            get
+            {
+                return ResourceManager.GetString("LicenseInstalledTxt", resourceCulture);
+            }
+        }
+
+        internal static string LoadLicenseTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("LoadLicenseTitle", resourceCulture);
+            }
+        }
+
+        internal static string NoLicenseInstalledTxt
+        {
+            get
+            {
+                return ResourceManager.GetString("NoLicenseInstalledTxt", resourceCulture);
+            }
+        }
+
+        internal static string ReadErrorMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("ReadErrorMsg", resourceCulture);
+            }
+        }
+
+        internal static string ReadErrorTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("ReadErrorTitle", resourceCulture);
+            }
+        }
+
+        internal static string ReadXmlErrorMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("ReadXmlErrorMsg", resourceCulture);
+            }
+        }
+
+        internal static string SaveLicenseTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("SaveLicenseTitle", resourceCulture);
+            }
+        }
+
+        internal static string UnauthenticatedLicenseMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("UnauthenticatedLicenseMsg", resourceCulture);
+            }
+        }
+
+        internal static string UninstallErrorMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("UninstallErrorMsg", resourceCulture);
+            }
+        }
+
+        internal static string UninstallErrorTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("UninstallErrorTitle", resourceCulture);
+            }
+        }
+
+        internal static string UnknownProductTxt
+        {
+            get
+            {
+                return ResourceManager.GetString("UnknownProductTxt", resourceCulture);
+            }
+        }
+
+        internal static string WaitTxt
+        {
+            get
+            {
+                return ResourceManager.GetString("WaitTxt", resourceCulture);
+            }
+        }
+
+        internal static string WriteErrorMsg
+        {
+            get
+            {
+                return ResourceManager.GetString("WriteErrorMsg", resourceCulture);
+            }
+        }
+
+        internal static string WriteErrorTitle
+        {
+            get
+            {
+                return ResourceManager.GetString("WriteErrorTitle", resourceCulture);
+            }
+        }
+    }
+}
