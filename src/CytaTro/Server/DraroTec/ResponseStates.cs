@@ -1,0 +1,10 @@
+namespace CytaTro.Server.DraroTec
+{
+    public enum ResponseStates
+    {
+        ResponseStates_None,
+        ResponseStates_HasFinishedButErrored,
+        ResponseStates_HasFailedToRun,
+        ResponseStates_HasNonExistentTargetModuleId
+    }
+}
