@@ -18,7 +18,7 @@ namespace DraroTec.ManagementEndpoint.Tests
     {
         private static readonly string EmptyModuleFolder = Directory.CreateTempSubdirectory().FullName;
 
-        public static string Request(string targets)
+        private static string Request(string targets)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes($"{{\"ResolvedTargetModuleIds\":\"{targets}\"}}"));
         }
