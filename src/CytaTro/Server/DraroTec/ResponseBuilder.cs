@@ -5,11 +5,8 @@ namespace CytaTro.Server.DraroTec
         private DraroTecTaskStates _state;
         private string _processMessage = string.Empty;
 
-        public string? ModuleId { get; private set; }
-
         public void ResetBuilder(string moduleId)
         {
-            ModuleId = moduleId;
             _state = DraroTecTaskStates.Encoded_MgrNone;
             _processMessage = string.Empty;
         }
