@@ -44,16 +44,30 @@ namespace DraroTec.ManagementEndpoint.Tests
         {
             var config = new RoyalMGConfigBase();
             config.IntegratedSecurity_LocalResourcePermissions.Add("admin");
+            // Added before the first load, so the load registers it
+            ModuleManager.Instance.AddModule(new AddedModule());
 
             var response = Send(EmptyModuleFolder, "ModuleInfo;NoSuchModule;;", config);
 
             var answer = Assert.Single(response.GetProperty("Responses").EnumerateArray());
             Assert.Equal("Encoded_MgrFinished", answer.GetProperty("State").GetString());
             Assert.Contains("ModuleInfo", answer.GetProperty("ProcessTextMessage").GetString().Split(';'));
+            Assert.Contains("Added", answer.GetProperty("ProcessTextMessage").GetString().Split(';'));
             Assert.Equal("ResponseStates_HasNonExistentTargetModuleId", response.GetProperty("StateFlags").GetString());
             Assert.Contains("NoSuchModule", Assert.Single(response.GetProperty("AggregatedErrors").EnumerateArray()).GetString());
             Assert.Equal("[\"admin\"]", response.GetProperty("Metadata").GetProperty(Logging.DRAROTEC_LOG_LOGNAME + ":user_permissions").GetString());
             Assert.Contains("ServerVersion=", response.GetProperty("ProcessTextMessage").GetString());
+        }
+
+        [Fact, Priority(2)]
+        public void RequestObjectWithoutConfig_RunsItsModules()
+        {
+            var service = new RoyalMGServiceImpl { ModulePath = EmptyModuleFolder };
+
+            var response = service.DelegateRequestToModulesAsResponse(new DraroTecRequest(Request("ModuleInfo")));
+
+            Assert.Equal(ResponseStates.ResponseStates_None, response.StateFlags);
+            Assert.Single(response.Responses);
         }
 
         [Fact, Priority(2)]

@@ -29,4 +29,17 @@ namespace DraroTec.ManagementEndpoint.Tests
             throw new InvalidOperationException("module broke");
         }
     }
+
+    // Internal, so that loading this assembly as a module does not register it
+    internal class AddedModule : IRoyalManagementEndpointModule
+    {
+        public string ModuleID => "Added";
+
+        public ILogger? Logger { get; set; }
+
+        public void HandleRequest(DraroTecRequest request, ResponseBuilder builder)
+        {
+            builder.SetState(DraroTecTaskStates.Encoded_MgrFinished);
+        }
+    }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace DraroTec.ManagementEndpoint
@@ -22,7 +23,7 @@ namespace DraroTec.ManagementEndpoint
             var types = new List<Type>();
             try
             {
-                foreach (var type in assembly.GetTypes())
+                foreach (var type in GetLoadableTypes(assembly))
                 {
                     if (type.IsClass && !type.IsNotPublic)
                     {
@@ -56,7 +57,7 @@ namespace DraroTec.ManagementEndpoint
             var types = new List<Type>();
             try
             {
-                foreach (var type in assembly.GetTypes())
+                foreach (var type in GetLoadableTypes(assembly))
                 {
                     if (type.IsClass && !type.IsNotPublic && type.IsSubclassOf(typeof(T)))
                         types.Add(type);
@@ -68,6 +69,19 @@ namespace DraroTec.ManagementEndpoint
             }
 
             return types;
+        }
+
+        // The types of an assembly that load, when some of them fail to
+        private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(type => type != null);
+            }
         }
 
         public static List<T> InstantiateAllClassesThatImplement<T>()

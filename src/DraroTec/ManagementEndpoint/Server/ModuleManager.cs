@@ -35,7 +35,11 @@ namespace DraroTec.ManagementEndpoint.Server
 
         public void Create(string path, ILogger logger)
         {
-            InitModules(path, logger ?? NullLogger.Instance);
+            // Concurrent first requests load the modules once
+            lock (ObjectLock)
+            {
+                InitModules(path, logger ?? NullLogger.Instance);
+            }
         }
 
         public void AddModule(IRoyalManagementEndpointModule module)
@@ -98,7 +102,8 @@ namespace DraroTec.ManagementEndpoint.Server
                 foreach (var t in modules)
                 {
                     var classType = ReflectionHelper.InstantiateType<IRoyalManagementEndpointModule>(t);
-                    _registeredModules.Add(classType);
+                    if (classType != null)
+                        _registeredModules.Add(classType);
                 }
 
                 foreach (var additionalModule in _additionalModules)
@@ -118,6 +123,8 @@ namespace DraroTec.ManagementEndpoint.Server
                 {
                     RegisterModule(dll, Logger);
                 }
+
+                _registeredModules.AddRange(_additionalModules);
 
                 // Create the mandatory Core Module
                 _registeredModules.Add(new Module.ModuleInfo.ModuleInfo(_registeredModules));

@@ -15,7 +15,7 @@ namespace DraroTec.ManagementEndpoint.Server
     {
         private static bool _doOnce;
         private ModuleManager _modMan;
-        private RoyalMGConfigBase _config;
+        private RoyalMGConfigBase _config = new();
         public string? ModulePath { get; set; }
         public ILogger? Logger { get; set; }
 
@@ -54,6 +54,7 @@ namespace DraroTec.ManagementEndpoint.Server
                         var targets = request.ResolvedTargetModuleIds.Split(';');
 
                         List<Task<DraroTecSingleResponse>> tasks = new();
+                        List<string> taskTargets = new();
                         for (var i = 0; i < targets.Length; i++)
                         {
                             var target = targets[i];
@@ -75,6 +76,7 @@ namespace DraroTec.ManagementEndpoint.Server
                             });
 
                             tasks.Add(task);
+                            taskTargets.Add(target);
                         }
                         while (tasks.Count > 0)
                         {
@@ -91,13 +93,16 @@ namespace DraroTec.ManagementEndpoint.Server
                             }
                             catch (AggregateException aggregateException)
                             {
-                                r.StateFlags = ResponseStates.ResponseStates_HasFinishedButErrored;
-                                r.AddAggregatedError(aggregateException);
+                                lock (r)
+                                {
+                                    r.StateFlags = ResponseStates.ResponseStates_HasFinishedButErrored;
+                                    r.AddAggregatedError(aggregateException);
+                                }
 
                                 var aggregatedErrorMessage =
                                     string.Join(" // ", aggregateException.InnerExceptions.Select(ex => ex.Message));
 
-                                var errResponse = new DraroTecSingleResponse(request.ResolvedTargetModuleIds);
+                                var errResponse = new DraroTecSingleResponse(taskTargets[taskIndex]);
                                 errResponse.State = DraroTecTaskStates.Encoded_MgrFinishedWithErrors;
                                 errResponse.SetProcessTextMessage(
                                     $"Failed to delegate request an exception: {aggregatedErrorMessage}\r\nStacktrace:: {aggregateException.Message}: {aggregateException}",
@@ -111,6 +116,7 @@ namespace DraroTec.ManagementEndpoint.Server
                             finally
                             {
                                 tasks.RemoveAt(taskIndex);
+                                taskTargets.RemoveAt(taskIndex);
                             }
                         }
 
@@ -201,20 +207,27 @@ namespace DraroTec.ManagementEndpoint.Server
                 }
                 catch (Exception ex)
                 {
-                    response.StateFlags = ResponseStates.ResponseStates_HasFinishedButErrored;
-                    response.ProcessTextMessage = ex.Message;
-                    response.AddAggregatedError(ex);
+                    // Parallel module tasks share the response: state and message change together
+                    lock (response)
+                    {
+                        response.StateFlags = ResponseStates.ResponseStates_HasFinishedButErrored;
+                        response.ProcessTextMessage = ex.Message;
+                        response.AddAggregatedError(ex);
+                    }
                     return null;
                 }
             }
             else
             {
                 var err = $"Unable to find appropriate registered module {request.ResolvedTargetModuleIds}";
-                response.StateFlags = ResponseStates.ResponseStates_HasNonExistentTargetModuleId;
-                response.ProcessTextMessage = err;
+                lock (response)
+                {
+                    response.StateFlags = ResponseStates.ResponseStates_HasNonExistentTargetModuleId;
+                    response.ProcessTextMessage = err;
 
-                var exc = new Exception(err);
-                response.AddAggregatedError(exc);
+                    var exc = new Exception(err);
+                    response.AddAggregatedError(exc);
+                }
                 return null;
             }
 
