@@ -82,9 +82,9 @@ namespace DraroTec.ManagementEndpoint.Server
             }
 
             var dirInfo = new DirectoryInfo(ModulePath);
-            var firstDir = dirInfo.GetDirectories();
+            var subDirectories = dirInfo.GetDirectories();
 
-            if (firstDir.Length > 0)
+            if (subDirectories.Length > 0)
                 InitModulesNew();
             else
                 InitModulesLegacy();
@@ -96,14 +96,14 @@ namespace DraroTec.ManagementEndpoint.Server
         {
             lock (ObjectLock)
             {
-                var manager = new ModuleScanner(Logger);
-                var modules = manager.ScanForModules(new DirectoryInfo(ModulePath));
+                var scanner = new ModuleScanner(Logger);
+                var moduleTypes = scanner.ScanForModules(new DirectoryInfo(ModulePath));
 
-                foreach (var t in modules)
+                foreach (var moduleType in moduleTypes)
                 {
-                    var classType = ReflectionHelper.InstantiateType<IRoyalManagementEndpointModule>(t);
-                    if (classType != null)
-                        _registeredModules.Add(classType);
+                    var module = ReflectionHelper.InstantiateType<IRoyalManagementEndpointModule>(moduleType);
+                    if (module != null)
+                        _registeredModules.Add(module);
                 }
 
                 foreach (var additionalModule in _additionalModules)
