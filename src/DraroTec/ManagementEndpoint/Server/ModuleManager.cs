@@ -156,7 +156,7 @@ namespace DraroTec.ManagementEndpoint.Server
             }
             catch (Exception ex)
             {
-                Logger?.LogError(ex, "An exception happened while registering module {ModuleID}", new object[] { module.ModuleID });
+                Logger?.LogError(ex, "An exception happened while registering module {ModuleID}", module.ModuleID);
             }
         }
 
@@ -182,7 +182,7 @@ namespace DraroTec.ManagementEndpoint.Server
             }
             catch (Exception ex)
             {
-                Logger?.LogError(ex, "An exception happened while loading module {AssemblyPath} from path", new object[] { assemblyPath });
+                Logger?.LogError(ex, "An exception happened while loading module {AssemblyPath} from path", assemblyPath);
             }
         }
 
@@ -195,7 +195,7 @@ namespace DraroTec.ManagementEndpoint.Server
             }
             catch (Exception ex)
             {
-                Logger?.LogError(ex, "An exception happened while loading module {Module} from assembly", new object[] { ass?.FullName ?? "n/a" });
+                Logger?.LogError(ex, "An exception happened while loading module {Module} from assembly", ass?.FullName ?? "n/a");
             }
         }
 
