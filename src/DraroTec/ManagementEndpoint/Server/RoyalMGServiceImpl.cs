@@ -60,7 +60,7 @@ namespace DraroTec.ManagementEndpoint.Server
                             var target = targets[i];
                             if (string.IsNullOrWhiteSpace(target)) continue;
 
-                            var task = Task<DraroTecSingleResponse>.Run(() =>
+                            var task = Task.Run(() =>
                             {
                                 var individualRequest = new DraroTecRequest(request, false) { ResolvedTargetModuleIds = target };
 
@@ -80,9 +80,7 @@ namespace DraroTec.ManagementEndpoint.Server
                         }
                         while (tasks.Count > 0)
                         {
-                            int taskIndex;
-                            Task[] taskArray = tasks.ToArray();
-                            taskIndex = Task.WaitAny(taskArray);
+                            var taskIndex = Task.WaitAny(tasks.ToArray());
 
                             try
                             {
@@ -141,16 +139,15 @@ namespace DraroTec.ManagementEndpoint.Server
                 r.StateFlags = ResponseStates.ResponseStates_HasFailedToRun;
                 r.AddAggregatedError(exca);
 
-                var treatException_ReturnResponse = exca;
-                while (treatException_ReturnResponse.InnerException != null)
+                var reportedException = exca;
+                while (reportedException.InnerException != null)
                 {
-                    if (!(treatException_ReturnResponse.InnerException is System.Net.Sockets.SocketException) && !(treatException_ReturnResponse is System.Net.Sockets.SocketException))
+                    if (!(reportedException.InnerException is System.Net.Sockets.SocketException) && !(reportedException is System.Net.Sockets.SocketException))
                         break;
-                    treatException_ReturnResponse = treatException_ReturnResponse.InnerException;
+                    reportedException = reportedException.InnerException;
                 }
 
-                var hResponse = treatException_ReturnResponse;
-                r.ProcessTextMessage += $" {Logging.DRAROTEC_LOG_SOURCE} exception raised while delegating request: [{exca.GetType()} exception({hResponse.GetType()}), {hResponse.Source}:: {hResponse.Message}: {hResponse.StackTrace}]";
+                r.ProcessTextMessage += $" {Logging.DRAROTEC_LOG_SOURCE} exception raised while delegating request: [{exca.GetType()} exception({reportedException.GetType()}), {reportedException.Source}:: {reportedException.Message}: {reportedException.StackTrace}]";
                 Logger?.LogError(exca, "An exception happened in {LoggerName}", Logging.DRAROTEC_LOG_SOURCE);
             }
 
@@ -175,8 +172,7 @@ namespace DraroTec.ManagementEndpoint.Server
             _config = config;
             var request = new DraroTecRequest(base64encodedDraroTecRequest);
 
-            var responseString = DelegateRequestToModules(request);
-            return responseString;
+            return DelegateRequestToModules(request);
         }
         #region individual delegates
         public DraroTecSingleResponse? DelegateRequest(DraroTecRequest request, DraroTecResponse response)
