@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CytaTro.Server.DraroTec;
-using System.Diagnostics;
-using System.Security.Policy;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Extensions.Logging;
