@@ -154,14 +154,12 @@ namespace DraroTec.ManagementEndpoint
 
         public static Type FindTypeByName(List<Type> types, string name, bool caseInsensitive)
         {
-            var found = types.Find(obj =>
+            return types.Find(type =>
             {
-                var typeName = caseInsensitive ? obj.Name.ToLower() : obj.Name;
+                var typeName = caseInsensitive ? type.Name.ToLower() : type.Name;
                 var searchName = caseInsensitive ? name.ToLower() : name;
                 return typeName == searchName;
             });
-
-            return found;
         }
     }
 }
